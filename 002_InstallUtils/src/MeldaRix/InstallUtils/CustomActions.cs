@@ -171,7 +171,7 @@ namespace InstallUtils
             }
             if (settings.CheckCurrentOWABuild(folder)) settings.SaveSettings(webConfigName);
 
-            string logonFileName = folder + @"\auth\Logon.aspx";
+            string logonFileName = folder + @"\auth\logon.aspx";
 
             // If file doesn't exist, maybe it doesn't have a leading '\', so try that
             if (!(File.Exists(logonFileName))) logonFileName = folder + (logonFileName.StartsWith(@"\") ? "" : @"\") + logonFileName;
