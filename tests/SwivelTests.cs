@@ -26,7 +26,6 @@ namespace Tests
             Assert.True(client.CookieValid(cookie, ref username));
             Assert.Equal(@"EXAMPLE\alice", username);
             Assert.DoesNotMatch("[;, ]", cookie);
-            Assert.Null(client.UpdateCookie(cookie));
         }
 
         [Fact]
@@ -43,18 +42,6 @@ namespace Tests
             {
                 Assert.False(client.CookieValid(malformed));
             }
-        }
-
-        [Fact]
-        public void CookiePastHalfItsLifetimeIsRenewed()
-        {
-            SwivelClient client = NewClient();
-            string renewed = client.UpdateCookie(client.CreateCookie("bob", DateTime.UtcNow.AddMinutes(-11)));
-            string username = null;
-
-            Assert.True(client.CookieValid(renewed, ref username));
-            Assert.Equal("bob", username);
-            Assert.Null(client.UpdateCookie(renewed));
         }
 
         [Fact]

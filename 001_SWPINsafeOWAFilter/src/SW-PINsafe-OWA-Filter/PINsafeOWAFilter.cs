@@ -48,7 +48,7 @@ namespace com.cydalix.owafilter
             if (CheckAuthenticationRequired(request.RawUrl, request.UserHostAddress))
             {
                 HttpCookie cookie = request.Cookies[CP_COOKIE_NAME];
-                if (cookie != null && cookie.Expires > DateTime.Now)
+                if (cookie != null)
                 {
                     // CP cookie still valid.
                     String cookieVal = cookie.Value;
