@@ -55,8 +55,9 @@ namespace com.cydalix.pinsafe
         /// <returns>A new cookie for the same user when the cookie is valid and past half its lifetime; otherwise <c>null</c>.</returns>
         public string UpdateCookie(string cookie)
         {
-            string username = null;
-            if (!CookieValid(cookie, ref username) || Age(cookie, out _) <= TimeSpan.FromMinutes(Settings.SessionTimeout / 2.0)) return null;
+            TimeSpan? age = Age(cookie, out string username);
+            TimeSpan timeout = TimeSpan.FromMinutes(Settings.SessionTimeout);
+            if (age == null || age >= timeout || age <= TimeSpan.FromTicks(timeout.Ticks / 2)) return null;
 
             return CreateCookie(username);
         }
