@@ -39,11 +39,13 @@ namespace Tests
             Assert.Equal(ActionResult.Success, CustomActions.ModifyLogon(exchange.Session));
             string patched = File.ReadAllText(exchange.Logon);
             Assert.Contains("<%@ Import namespace=\"com.cydalix.pinsafe\"%>", patched);
+            Assert.Contains("pinsafe.js\"></script>\r\n</head>", patched);
             Assert.Contains("<form action=\"SwivelLogon.aspx\"", patched);
             Assert.Equal(original, File.ReadAllText(exchange.Logon + ".sav"));
             Assert.Contains("/owa/auth/15.1.2507/", exchange.Settings().ExcludedPaths);
 
-            Assert.Equal(0, CustomActions.ModifyLogonPage(exchange.Owa, Console.WriteLine));
+            for (int run = 2; run <= 3; run++)
+                Assert.Equal(0, CustomActions.ModifyLogonPage(exchange.Owa, Console.WriteLine));
             Assert.Equal(patched, File.ReadAllText(exchange.Logon));
             Assert.Equal(patched, File.ReadAllText(exchange.Logon + ".old"));
             Assert.Equal(original, File.ReadAllText(exchange.Logon + ".sav"));

@@ -127,6 +127,7 @@ namespace Tests
 
             response = owa.Get("/owa/index.html", "PINSAFE=" + client.CreateCookie("alice", DateTime.UtcNow.AddMinutes(-15)));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.EndsWith("; path=/; secure; HttpOnly", SetCookie(response, "PINSAFE"));
             string renewed = SetCookie(response, "PINSAFE").Split(';')[0].Substring("PINSAFE=".Length);
             string username = null;
             Assert.True(client.CookieValid(renewed, ref username));

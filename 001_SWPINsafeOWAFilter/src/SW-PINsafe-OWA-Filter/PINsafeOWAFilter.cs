@@ -106,6 +106,8 @@ namespace com.cydalix.owafilter
                         {
                             cookie = new HttpCookie(COOKIE_NAME, newCookie);
                             cookie.Path = "/";
+                            cookie.Secure = true;
+                            cookie.HttpOnly = true;
                             response.Cookies.Add(cookie);
                         }
                     }

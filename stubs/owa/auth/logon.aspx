@@ -1,7 +1,6 @@
 <%@ Page Language="C#" %>
 <%@ Import Namespace="System.Web" %>
 <%-- Stand-in for Exchange's OWA logon page: the parts that the installer's patch looks for. --%>
-<html><head><title>Outlook</title></head></html>
 <!DOCTYPE html>
 <html>
 <head>

@@ -226,7 +226,7 @@ namespace InstallUtils
 
             // add in our link to the stylesheet, before the </head>
             int endHead = i;
-            i = text.IndexOf("</html>", endHead, StringComparison.OrdinalIgnoreCase);
+            i = text.IndexOf("<html", endHead, StringComparison.OrdinalIgnoreCase);
             i = text.IndexOf("</head>", i, StringComparison.OrdinalIgnoreCase);
             if (i < 0)
             {
@@ -426,6 +426,7 @@ namespace InstallUtils
                 {
                     // The page was already modified and the .sav backup was used, so keep the current copy as .old
                     string previousName = logonFileName + ".old";
+                    if (File.Exists(previousName)) File.Delete(previousName);
                     File.Move(logonFileName, previousName);
                 }
                 else
