@@ -129,8 +129,7 @@ namespace Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.EndsWith("; path=/; secure; HttpOnly", SetCookie(response, "PINSAFE"));
             string renewed = SetCookie(response, "PINSAFE").Split(';')[0].Substring("PINSAFE=".Length);
-            string username = null;
-            Assert.True(client.CookieValid(renewed, ref username));
+            Assert.True(client.CookieValid(renewed));
             Assert.Null(client.UpdateCookie(renewed));
         }
 
